@@ -1,0 +1,24 @@
+# Stand-in for Get-AuthenticodeSignature, which PowerShell has on Windows only: osslsigncode checks
+# the file's Authenticode signature, and the signer's certificate is read from its signature block.
+function Get-AuthenticodeSignature([string]$LiteralPath) {
+    $out = osslsigncode verify -in $LiteralPath 2>&1 | Out-String
+    if ($LASTEXITCODE -eq 0) { $status = 'Valid' }
+    elseif ($out -match 'No signature found') { return [pscustomobject]@{ Status = 'NotSigned'; SignerCertificate = $null } }
+    else { $status = 'HashMismatch' }
+    $tmp = New-Item -ItemType Directory (Join-Path ([IO.Path]::GetTempPath()) ([IO.Path]::GetRandomFileName()))
+    $der = "$tmp/signature.der"
+    $ca = "$tmp/chain.pem"
+    try {
+        osslsigncode extract-signature -in $LiteralPath -out $der 2>&1 | Out-Null
+        $cms = New-Object Security.Cryptography.Pkcs.SignedCms
+        $cms.Decode([IO.File]::ReadAllBytes($der))
+        if ($status -ne 'Valid' -and $out -notmatch 'MISMATCH') {
+            # intact signature whose chain ends in an untrusted root, as Windows reports it
+            Set-Content $ca ($cms.Certificates | ForEach-Object { $_.ExportCertificatePem() })
+            osslsigncode verify -CAfile $ca -in $LiteralPath 2>&1 | Out-Null
+            if ($LASTEXITCODE -eq 0) { $status = 'UnknownError' }
+        }
+        [pscustomobject]@{ Status = $status; SignerCertificate = $cms.SignerInfos[0].Certificate }
+    }
+    finally { Remove-Item $tmp -Recurse }
+}
