@@ -7,15 +7,14 @@ function Get-AuthenticodeSignature([string]$LiteralPath) {
     else { $status = 'HashMismatch' }
     $tmp = New-Item -ItemType Directory (Join-Path ([IO.Path]::GetTempPath()) ([IO.Path]::GetRandomFileName()))
     $der = "$tmp/signature.der"
-    $ca = "$tmp/chain.pem"
     try {
         osslsigncode extract-signature -in $LiteralPath -out $der 2>&1 | Out-Null
         $cms = New-Object Security.Cryptography.Pkcs.SignedCms
         $cms.Decode([IO.File]::ReadAllBytes($der))
-        if ($status -ne 'Valid' -and $out -notmatch 'MISMATCH') {
-            # intact signature whose chain ends in an untrusted root, as Windows reports it
-            Set-Content $ca ($cms.Certificates | ForEach-Object { $_.ExportCertificatePem() })
-            osslsigncode verify -CAfile $ca -in $LiteralPath 2>&1 | Out-Null
+        if ($status -ne 'Valid') {
+            # a signature that verifies against its own certificates is intact, its root untrusted, as Windows reports it
+            Set-Content "$tmp/chain.pem" ($cms.Certificates | ForEach-Object { $_.ExportCertificatePem() })
+            osslsigncode verify -CAfile "$tmp/chain.pem" -in $LiteralPath 2>&1 | Out-Null
             if ($LASTEXITCODE -eq 0) { $status = 'UnknownError' }
         }
         [pscustomobject]@{ Status = $status; SignerCertificate = $cms.SignerInfos[0].Certificate }
